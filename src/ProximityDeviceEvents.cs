@@ -553,11 +553,11 @@ namespace ProximityDll_CS
                         Payload = Encoding.UTF8.GetBytes(LaunchTag)
                     };
 
-                    NdefLibrary.Ndef.NdefMessage message = new NdefLibrary.Ndef.NdefMessage { record1, record2 };
+                    NdefLibrary.Ndef.NdefMessage writeMessage = new NdefLibrary.Ndef.NdefMessage { record1, record2 };
 
                     var dataWriter = new DataWriter();
                     dataWriter.UnicodeEncoding = Windows.Storage.Streams.UnicodeEncoding.Utf8;
-                    dataWriter.WriteBytes(message.ToByteArray());
+                    dataWriter.WriteBytes(writeMessage.ToByteArray());
 
                     tagBuffer = dataWriter.DetachBuffer();
 
