@@ -238,6 +238,10 @@ namespace ProximityDll_CS
 
             public void StartPublish()
             {
+                if (_ProximityDevice != null)
+                {
+                    publishedMessageId = _ProximityDevice.PublishBinaryMessage(protocol, tagBuffer, messageTransmittedHandler);
+                }
             }
 
             public void StopPublish()

@@ -227,6 +227,17 @@ public class ProximityDeviceEventsTests : IDisposable
     }
 
     [Fact]
+    public void StartPublishPublishesTheWithdrawnMessageAgain()
+    {
+        nfc.SendLaunchTag("k4");
+        nfc.StopPublish();
+        nfc.StartPublish();
+        reader.BringIntoRange(new byte[0], true);
+        Assert.Equal(new[] { "1,0", "4,1" }, Messages(2));
+        Assert.Equal(new[] { "text/launch=k4" }, Records(reader.Sent.Last()));
+    }
+
+    [Fact]
     public void IsAliveReportsTheReaderUntilExit()
     {
         Assert.True(new ProximityDeviceEvents().IsAlive());
