@@ -101,11 +101,13 @@ public class ProximityDeviceEventsTests : IDisposable
         Assert.False(File.Exists(launched));
 
         Touch("text/launch=k1");
-        for (int i = 0; i < 100 && !File.Exists(launched); i++)
+        string started = "";
+        for (int i = 0; i < 100 && started == ""; i++)
         {
             Thread.Sleep(100);
+            started = File.Exists(launched) ? File.ReadAllText(launched) : "";
         }
-        Assert.Equal("started\n", File.ReadAllText(launched));
+        Assert.Equal("started\n", started);
     }
 
     // WriteLaunchTag with a blank tag in range: the records written to it.
