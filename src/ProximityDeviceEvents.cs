@@ -113,6 +113,8 @@ namespace ProximityDll_CS
         {
             if (_ProximityDevice != null)
             {
+                StopSubscribe();
+                StopPublish();
                 _ProximityDevice.DeviceArrived -= DeviceArrived;
                 Thread.Sleep(500);
                 _ProximityDevice.DeviceDeparted -= DeviceDeparted;
@@ -306,6 +308,10 @@ namespace ProximityDll_CS
                 protocol = "NDEF";
                 if (IsDeviceArrived == true)
                 {
+                    if (publishedMessageId != -1)
+                    {
+                        _ProximityDevice.StopPublishingMessage(publishedMessageId);
+                    }
                     publishedMessageId = _ProximityDevice.PublishBinaryMessage(protocol, tagBuffer, messageTransmittedHandler);
                 }
                 else
@@ -490,12 +496,19 @@ namespace ProximityDll_CS
                                     {
                                         System.Diagnostics.Trace.WriteLine("***** XmlReader *****");
                                         System.Diagnostics.Trace.WriteLine(directory);
+                                        if (!System.IO.File.Exists(directory))
+                                        {
+                                            continue;
+                                        }
 
                                         //Create the XmlReader object.
                                         XmlReader reader = XmlReader.Create(directory);
 
                                         XmlDocument doc = new XmlDocument();
-                                        doc.Load(reader);
+                                        using (reader)
+                                        {
+                                            doc.Load(reader);
+                                        }
                                         XmlNodeList NodeList = doc.DocumentElement.SelectNodes("profile");
 
                                         foreach (XmlNode node in NodeList)

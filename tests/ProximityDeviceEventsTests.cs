@@ -100,6 +100,13 @@ public class ProximityDeviceEventsTests : IDisposable
         Touch("text/launch=k2");
         Assert.False(File.Exists(launched));
 
+        // A client that has no NFC.xml yet starts nothing, and goes on.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home + "/none");
+        ProximityDeviceEvents noProfiles = new ProximityDeviceEvents(IntPtr.Zero);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        Touch("text/launch=k2");
+        noProfiles.Exit();
+
         Touch("text/launch=k1");
         string started = "";
         for (int i = 0; i < 100 && started == ""; i++)
@@ -240,14 +247,18 @@ public class ProximityDeviceEventsTests : IDisposable
     }
 
     [Fact]
-    public void IsAliveReportsTheReaderUntilExit()
+    public void IsAliveReportsTheReaderUntilExitAfterWhichNoTagIsRead()
     {
         Assert.True(new ProximityDeviceEvents().IsAlive());
 
         Assert.True(nfc.IsAlive());
-        nfc.StopSubscribe();
         nfc.Exit();
         Assert.False(nfc.IsAlive());
         Assert.Equal(new[] { "0,1", "0,0", "0,0" }, Messages(3));
+
+        string before = File.Exists(launched) ? File.ReadAllText(launched) : "";
+        reader.BringIntoRange(Ndef("text/launch=k1"), false);
+        Thread.Sleep(1000);
+        Assert.Equal(before, File.Exists(launched) ? File.ReadAllText(launched) : "");
     }
 }
