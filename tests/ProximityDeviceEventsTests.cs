@@ -44,8 +44,6 @@ public class ProximityDeviceEventsTests : IDisposable
 
     public void Dispose()
     {
-        nfc.StopSubscribe();
-        nfc.StopPublish();
         nfc.Exit();
         reader.TakeAway();
     }
