@@ -79,10 +79,6 @@ namespace ProximityDll_CS
                 LogonTag = "";
                 LaunchTag = "";
 
-                System.Reflection.Assembly Ass = System.Reflection.Assembly.GetEntryAssembly();
-                string exePath = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
-                System.Reflection.Assembly Ass2 = System.Reflection.Assembly.Load("ProximityDll_CS");
-
                 //get directory path of NFC.xml
                 directory = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                 directory += "\\BRIVERIA\\NFC\\NFC.xml";
