@@ -57,7 +57,7 @@ namespace ProximityDll_CS
             //for Subscribe
             public long subscriptionId = -1;
 
-            private string directory = "";
+            private string xmlPath = "";
 
             //for Launch
             private string LogonTag = "";
@@ -75,13 +75,13 @@ namespace ProximityDll_CS
                 subscriptionId = -1;
                 protocol = "NDEF";
 
-                directory = "";
+                xmlPath = "";
                 LogonTag = "";
                 LaunchTag = "";
 
-                //get directory path of NFC.xml
-                directory = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                directory += "\\BRIVERIA\\NFC\\NFC.xml";
+                //get path of NFC.xml
+                xmlPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                xmlPath += "\\BRIVERIA\\NFC\\NFC.xml";
 
                 _ClientWnd = hWnd;
                 _ProximityDevice = ProximityDevice.GetDefault();
@@ -491,14 +491,14 @@ namespace ProximityDll_CS
                                     if (WriteTagFlag != WriteTagStatus.Wait)
                                     {
                                         System.Diagnostics.Trace.WriteLine("***** XmlReader *****");
-                                        System.Diagnostics.Trace.WriteLine(directory);
-                                        if (!System.IO.File.Exists(directory))
+                                        System.Diagnostics.Trace.WriteLine(xmlPath);
+                                        if (!System.IO.File.Exists(xmlPath))
                                         {
                                             continue;
                                         }
 
                                         //Create the XmlReader object.
-                                        XmlReader reader = XmlReader.Create(directory);
+                                        XmlReader reader = XmlReader.Create(xmlPath);
 
                                         XmlDocument doc = new XmlDocument();
                                         using (reader)
