@@ -510,7 +510,7 @@ namespace ProximityDll_CS
                                         foreach (XmlNode node in NodeList)
                                         {
                                             XmlAttributeCollection Attr = node.Attributes;
-                                            if (Attr["key"].Value.ToString() == LaunchTag)
+                                            if (Attr["key"].Value == LaunchTag)
                                             {
                                                 foreach (XmlNode child in node.ChildNodes)
                                                 {
@@ -692,8 +692,7 @@ namespace ProximityDll_CS
                     return false;
                 }
 
-                string all_content = "";
-                all_content = System.IO.File.ReadAllText(key_path, Encoding.Unicode);
+                string all_content = System.IO.File.ReadAllText(key_path, Encoding.Unicode);
 
                 foreach (char c in all_content)
                 {
